@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using HoverTest;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+[assembly: TestCaseOrderer("SpaceSurvivor.Tests.ByName", "SpaceSurvivor.Tests")]
+
+namespace SpaceSurvivor.Tests
+{
+    // The tests share one Game1, so they run in the order of their names.
+    public class ByName : ITestCaseOrderer
+    {
+        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase =>
+            testCases.OrderBy(t => t.TestMethod.Method.Name);
+    }
+
+    // MonoGame's audio can't start a second Game in one process: one Game1 for the class.
+    public class GameFixture : IDisposable
+    {
+        public readonly Game1 Game;
+
+        public GameFixture()
+        {
+            Game = new Game1 { IsFixedTimeStep = false };
+            Game.RunOneFrame();
+        }
+
+        public void Dispose() => Game.Dispose();
+    }
+
+    public class GameTests : IClassFixture<GameFixture>
+    {
+        static readonly List<Keys> keys = (List<Keys>)typeof(Keyboard)
+            .GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        readonly Game1 game;
+
+        public GameTests(GameFixture fixture) => game = fixture.Game;
+
+        // One Update and Draw with exactly these keys held.
+        void Frame(params Keys[] down)
+        {
+            keys.AddRange(down);
+            game.RunOneFrame();
+            keys.Clear();
+        }
+
+        void Press(Keys key)
+        {
+            Frame(key);
+            Frame();
+        }
+
+        T Get<T>(string name) => (T)typeof(Game1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
+        Vector2 Player => Get<Vector2>("playerPos");
+        bool Running => Get<bool>("running");
+
+        void StartRun(Keys key = Keys.R)
+        {
+            Frame(key);
+            Assert.True(Running);
+            Assert.Equal(new Vector2(300, 300), Player);
+        }
+
+        [Fact]
+        public void A_StartShowsTitleScreenWithMusic()
+        {
+            Assert.NotNull(Get<object>("font"));
+            Assert.False(Running);
+            Assert.Equal(300, Get<List<Vector2>>("stars").Count);
+            Assert.Equal(30, Get<List<Vector2>>("meteors").Count);
+            Assert.Equal(SoundState.Playing, Get<SoundEffectInstance>("musicI").State);
+        }
+
+        [Fact]
+        public void B_SpaceStartsRunAndJumps()
+        {
+            Assert.False(Running);
+            StartRun(Keys.Space);
+            for (int i = 0; i < 40; i++)
+                Frame();
+            Assert.True(Get<float>("accel") > 0);
+            Frame(Keys.Space);
+            Assert.Equal(-7, Get<float>("accel"));
+            float y = Player.Y;
+            Frame();
+            Assert.True(Player.Y < y);
+        }
+
+        [Fact]
+        public void C_FallingOffTheScreenEndsRunWithScore()
+        {
+            DateTime started = DateTime.Now;
+            StartRun();
+            for (int i = 0; i < 300 && Running; i++)
+                Frame();
+            Assert.False(Running);
+            float score = Get<float>("subScore");
+            Assert.InRange(score, 0.01f, (float)(DateTime.Now - started).TotalSeconds);
+            Assert.Equal("Latest Score: " + score.ToString("0.00"), Get<string>("title"));
+            Assert.Equal(Environment.MachineName, Get<string>("subName"));
+        }
+
+        [Fact]
+        public void D_MeteorOnPlayerEndsRun()
+        {
+            StartRun();
+            Get<List<Vector2>>("meteors")[0] = Player;
+            Frame();
+            Assert.False(Running);
+        }
+
+        [Fact]
+        public void E_RRestartsRun()
+        {
+            StartRun();
+            for (int i = 0; i < 10; i++)
+                Frame();
+            Assert.NotEqual(300, Player.Y);
+            Frame(Keys.R);
+            Assert.True(Running);
+            Assert.Equal(new Vector2(300, 300), Player);
+        }
+
+        [Fact]
+        public void F_MTogglesMusic()
+        {
+            Press(Keys.M);
+            Assert.Equal(SoundState.Stopped, Get<SoundEffectInstance>("musicI").State);
+            Press(Keys.M);
+            Assert.Equal(SoundState.Playing, Get<SoundEffectInstance>("musicI").State);
+        }
+    }
+}
