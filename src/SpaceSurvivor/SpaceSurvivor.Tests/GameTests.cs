@@ -1,7 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using HoverTest;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
@@ -21,27 +27,63 @@ namespace SpaceSurvivor.Tests
             testCases.OrderBy(t => t.TestMethod.Method.Name);
     }
 
-    // MonoGame's audio can't start a second Game in one process: one Game1 for the class.
+    // MonoGame's audio can't start a second Game in one process: one Game1 for the class,
+    // pointed at a highscore listener of the test's own that records every query.
     public class GameFixture : IDisposable
     {
         public readonly Game1 Game;
+        public readonly List<string> Queries = new List<string>();
+        readonly HttpListener listener = new HttpListener();
 
         public GameFixture()
         {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://localhost:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            Task.Run(Serve);
+            Environment.SetEnvironmentVariable("HIGHSCORE_URL", url + "games/highscores/");
             Game = new Game1 { IsFixedTimeStep = false };
             Game.RunOneFrame();
         }
 
-        public void Dispose() => Game.Dispose();
+        void Serve()
+        {
+            while (true)
+            {
+                HttpListenerContext context = listener.GetContext();
+                string query = context.Request.Url.Query;
+                lock (Queries)
+                    Queries.Add(query);
+                string answer = query.Contains("best=") ? "me\t9.5000\t1\t0\tnow\tspacesurvivor\n"
+                    : query.Contains("showscores=") ? "alice\t12.5000\t1\t0\tnow\tspacesurvivor\nshort\t1.0000\nbob\t3.2500\t1\t0\tnow\tspacesurvivor\n" : "";
+                byte[] body = Encoding.UTF8.GetBytes(answer);
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            Game.Dispose();
+            listener.Stop();
+        }
     }
 
     public class GameTests : IClassFixture<GameFixture>
     {
         static readonly List<Keys> keys = (List<Keys>)typeof(Keyboard)
             .GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        readonly GameFixture fixture;
         readonly Game1 game;
 
-        public GameTests(GameFixture fixture) => game = fixture.Game;
+        public GameTests(GameFixture fixture)
+        {
+            this.fixture = fixture;
+            game = fixture.Game;
+        }
 
         // One Update and Draw with exactly these keys held.
         void Frame(params Keys[] down)
@@ -135,6 +177,26 @@ namespace SpaceSurvivor.Tests
             Assert.Equal(SoundState.Stopped, Get<SoundEffectInstance>("musicI").State);
             Press(Keys.M);
             Assert.Equal(SoundState.Playing, Get<SoundEffectInstance>("musicI").State);
+        }
+
+        [Fact]
+        public void G_FinishedRunIsSentAndScoresAreShown()
+        {
+            StartRun();
+            Get<List<Vector2>>("meteors")[0] = Player;
+            Frame();
+            string insert = "?insertscore=spacesurvivor&version=1&mode=0&name=" + Uri.EscapeDataString(Environment.MachineName) +
+                "&score=" + Get<float>("subScore").ToString("0.0000", CultureInfo.InvariantCulture);
+            Func<bool> refetched = () =>
+            {
+                lock (fixture.Queries)
+                    return fixture.Queries.SkipWhile(q => q != insert).Any(q => q.Contains("best=")) && !Get<bool>("getscores");
+            };
+            for (int i = 0; i < 50 && !refetched(); i++)
+                Thread.Sleep(100);
+            Assert.True(refetched());
+            Assert.Equal("1: alice  12.5000\n2: bob  3.2500\n", Get<string>("highscores"));
+            Assert.Equal("me  9.5000\n", Get<string>("highscorespersonal"));
         }
     }
 }

@@ -40,7 +40,7 @@ namespace HoverTest
         string highscores = "";
         string highscorespersonal = "";
         bool mute = false;
-        const string highscoreUrl = "http://highscores.example/games/highscores/";
+        static readonly string highscoreUrl = Environment.GetEnvironmentVariable("HIGHSCORE_URL") ?? "http://highscores.example/games/highscores/";
         const string gamename = "spacesurvivor";
         Random rnd = new  Random();
         BackgroundWorker bw = new BackgroundWorker();
