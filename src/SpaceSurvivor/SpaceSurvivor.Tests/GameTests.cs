@@ -33,6 +33,7 @@ namespace SpaceSurvivor.Tests
     {
         public readonly Game1 Game;
         public readonly List<string> Queries = new List<string>();
+        public volatile bool Fail;
         readonly HttpListener listener = new HttpListener();
 
         public GameFixture()
@@ -54,6 +55,7 @@ namespace SpaceSurvivor.Tests
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
+                context.Response.StatusCode = Fail ? 500 : 200;
                 string query = context.Request.Url.Query;
                 lock (Queries)
                     Queries.Add(query);
@@ -179,22 +181,38 @@ namespace SpaceSurvivor.Tests
             Assert.Equal(SoundState.Playing, Get<SoundEffectInstance>("musicI").State);
         }
 
-        [Fact]
-        public void G_FinishedRunIsSentAndScoresAreShown()
+        // Ends a run on a meteor and waits until its score has been sent and, where the server answers, the scores are fetched again.
+        bool SendRun()
         {
+            int before;
+            lock (fixture.Queries)
+                before = fixture.Queries.Count;
             StartRun();
             Get<List<Vector2>>("meteors")[0] = Player;
             Frame();
             string insert = "?insertscore=spacesurvivor&version=1&mode=0&name=" + Uri.EscapeDataString(Environment.MachineName) +
                 "&score=" + Get<float>("subScore").ToString("0.0000", CultureInfo.InvariantCulture);
-            Func<bool> refetched = () =>
+            Func<bool> done = () =>
             {
                 lock (fixture.Queries)
-                    return fixture.Queries.SkipWhile(q => q != insert).Any(q => q.Contains("best=")) && !Get<bool>("getscores");
+                {
+                    List<string> since = fixture.Queries.Skip(before).SkipWhile(q => q != insert).ToList();
+                    return fixture.Fail ? since.Count > 0 : since.Any(q => q.Contains("best=")) && !Get<bool>("getscores");
+                }
             };
-            for (int i = 0; i < 50 && !refetched(); i++)
+            for (int i = 0; i < 50 && !done(); i++)
                 Thread.Sleep(100);
-            Assert.True(refetched());
+            return done();
+        }
+
+        [Fact]
+        public void G_FinishedRunIsSentAndScoresAreShown()
+        {
+            // A server error on one run leaves the worker running for the next.
+            fixture.Fail = true;
+            Assert.True(SendRun());
+            fixture.Fail = false;
+            Assert.True(SendRun());
             Assert.Equal("1: alice  12.5000\n2: bob  3.2500\n", Get<string>("highscores"));
             Assert.Equal("me  9.5000\n", Get<string>("highscorespersonal"));
         }

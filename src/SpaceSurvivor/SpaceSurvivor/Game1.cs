@@ -205,43 +205,50 @@ namespace HoverTest
         {
             while (true)
             {
-                if (submit)
+                try
                 {
-                    submit = false;
-                    string url = highscoreUrl + "index.php?insertscore=" + gamename + "&version=" + 1 + "&mode=" + 0 + "&name=" + Uri.EscapeDataString(subName ?? "") +
-                        "&score=" + subScore.ToString("0.0000", CultureInfo.InvariantCulture);
-                    GetWebResponse(url);
-                    getscores = true;
-                }
-                if (getscores)
-                {
-                    string url = highscoreUrl + "index.php?showscores=" + gamename + "&getlist&limit=" + 10 + "&max";
-                    string resp = GetWebResponse(url);
-                    string[] lines = resp.Split('\n');
-                    highscores = "";
-                    int i = 1;
-                    foreach (string s in lines)
+                    if (submit)
                     {
-                        string[] a = s.Split('\t');
-                        if (a.Length > 5)
-                            highscores += (i++) + ": " + a[0] + "  " + a[1] + "\n";
+                        submit = false;
+                        string url = highscoreUrl + "index.php?insertscore=" + gamename + "&version=" + 1 + "&mode=" + 0 + "&name=" + Uri.EscapeDataString(subName ?? "") +
+                            "&score=" + subScore.ToString("0.0000", CultureInfo.InvariantCulture);
+                        GetWebResponse(url);
+                        getscores = true;
                     }
-
-                    highscorespersonal = "";
-                    url = highscoreUrl + "index.php?showscores=" + gamename + "&getlist&best=" + Uri.EscapeDataString(Environment.MachineName);
-                    resp = GetWebResponse(url);
-                    lines = resp.Split('\n');
-                    foreach (string s in lines)
+                    if (getscores)
                     {
-                        string[] a = s.Split('\t');
-                        if (a.Length > 5)
+                        string url = highscoreUrl + "index.php?showscores=" + gamename + "&getlist&limit=" + 10 + "&max";
+                        string resp = GetWebResponse(url);
+                        string[] lines = resp.Split('\n');
+                        highscores = "";
+                        int i = 1;
+                        foreach (string s in lines)
                         {
-                            highscorespersonal += a[0] + "  " + a[1] + "\n";
-                            break;
+                            string[] a = s.Split('\t');
+                            if (a.Length > 5)
+                                highscores += (i++) + ": " + a[0] + "  " + a[1] + "\n";
                         }
-                    }
 
-                    getscores = false;
+                        highscorespersonal = "";
+                        url = highscoreUrl + "index.php?showscores=" + gamename + "&getlist&best=" + Uri.EscapeDataString(Environment.MachineName);
+                        resp = GetWebResponse(url);
+                        lines = resp.Split('\n');
+                        foreach (string s in lines)
+                        {
+                            string[] a = s.Split('\t');
+                            if (a.Length > 5)
+                            {
+                                highscorespersonal += a[0] + "  " + a[1] + "\n";
+                                break;
+                            }
+                        }
+
+                        getscores = false;
+                    }
+                }
+                catch (WebException)
+                {
+                    // The server can't be reached or answered with an error: the worker goes on, and a fetch left undone is tried again.
                 }
                 System.Threading.Thread.Sleep(100);
             }
